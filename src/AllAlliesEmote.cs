@@ -295,7 +295,8 @@ namespace AllAlliesEmote {
                     // playing. Allies that emote on their own are never interrupted by a player
                     // who isn't emoting.
                     if (prev.clip != null && prev.clip != "none" && wasPlaying != "none") Send(ally.body, "none");
-                    sent[ally.body] = (target, start.count);
+                    // Nothing is recorded for an ally never sent anything, so it still counts as such.
+                    if (prev.clip != null) sent[ally.body] = (target, start.count);
                     continue;
                 }
                 // When the turret taunt add-on is installed, mirroring waits 0.2 s after the
