@@ -93,8 +93,9 @@ namespace Example {
             var animator = rig.AddComponent<Animator>();
             animator.avatar = new Avatar { humanDescription = new HumanDescription { human = new[] {
                 new HumanBone { humanName = "Hips", boneName = bones[0] }, new HumanBone { humanName = "LeftFoot", boneName = bones[^1] } } } };
-            Skin(rig.transform, body.GetComponent<CharacterBody>().bestFitRadius * 2f, bones);
-            AnimationReplacements.ApplyAnimationStuff(body, rig, 0, true, false, true);
+            float size = body.GetComponent<CharacterBody>().bestFitRadius * 2f;
+            Skin(rig.transform, size, bones);
+            AnimationReplacements.ApplyAnimationStuff(body, rig, 0, true, false, true).scale = size;
             return body;
         }
 
