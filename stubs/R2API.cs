@@ -1,7 +1,7 @@
 // Plain stand-in for the networking mod (R2API.Networking): one process is server and client, so a
 // message sent to the server is handled at once.
 namespace R2API.Networking {
-    public enum NetworkDestination { Clients = 1, Server = 2 }
+    public enum NetworkDestination { Server = 2 }
 }
 
 namespace R2API.Networking.Interfaces {

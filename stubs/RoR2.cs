@@ -17,7 +17,7 @@ public static class AkSoundEngine {
 }
 
 namespace RoR2 {
-    public enum TeamIndex { None = -1, Neutral, Player, Monster }
+    public enum TeamIndex { Player = 1, Monster = 2 }
     public enum BodyIndex { None = -1 }
 
     public class CharacterBody : MonoBehaviour {

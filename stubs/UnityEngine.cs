@@ -11,7 +11,6 @@ namespace UnityEngine {
     public class Object {
         internal bool destroyed;
         public virtual string name { get; set; }
-        public override string ToString() => name;
 
         // A destroyed object compares equal to null and converts to false, as in the engine.
         public static implicit operator bool(Object o) => (object)o != null && !o.destroyed;
@@ -212,7 +211,6 @@ namespace UnityEngine {
         public static Quaternion Euler(float x, float y, float z) => new Quaternion { q = N.Quaternion.CreateFromYawPitchRoll(y * Deg, x * Deg, z * Deg) };
         public static Quaternion Inverse(Quaternion r) => new Quaternion { q = N.Quaternion.Inverse(r.q) };
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => new Quaternion { q = N.Quaternion.Slerp(a.q, b.q, Mathf.Clamp(t, 0f, 1f)) };
-        public static float Angle(Quaternion a, Quaternion b) => 2f * MathF.Acos(Mathf.Min(MathF.Abs(N.Quaternion.Dot(a.q, b.q)), 1f)) / Deg;
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion { q = a.q * b.q };
         public static Vector3 operator *(Quaternion r, Vector3 v) => new Vector3(N.Vector3.Transform(v.num, r.q));
         public static bool operator ==(Quaternion a, Quaternion b) => N.Quaternion.Dot(a.q, b.q) > 0.999999f;
