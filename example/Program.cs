@@ -49,10 +49,10 @@ namespace Example {
             }
         }
 
-        private static BoneMapper Mapper(CharacterBody body) => body.modelLocator.modelTransform.GetComponentInChildren<BoneMapper>(true);
+        internal static BoneMapper Mapper(CharacterBody body) => body.modelLocator.modelTransform.GetComponentInChildren<BoneMapper>(true);
 
         // The clip and the variant that the animator plays.
-        private static string Clip(BoneMapper mapper) {
+        internal static string Clip(BoneMapper mapper) {
             var overrides = new List<KeyValuePair<AnimationClip, AnimationClip>>();
             (mapper.a2.runtimeAnimatorController as AnimatorOverrideController)?.GetOverrides(overrides);
             return mapper.currentClipName == "none" ? "none" : $"{mapper.currentClipName} ({overrides.FirstOrDefault().Value?.name})";

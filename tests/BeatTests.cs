@@ -13,7 +13,7 @@ namespace Tests {
             Mapper(player).a2.speed = 1.5f;
             var ally = stage.Spawn("Drone1Body", stage.player);
             stage.Step(15);
-            Assert.Equal("Dance", Clip(ally));
+            Assert.StartsWith("Dance", Clip(ally));
             Assert.Equal(1.5f, Mapper(ally).a2.speed);
             // one frame ahead: 0.02 s at speed 1.5 of a 2 s clip
             Assert.Equal(Time(player) + 0.015f, Time(ally), 4);

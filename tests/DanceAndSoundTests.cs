@@ -98,7 +98,7 @@ namespace Tests {
             stage.Step(15);
             stage.Emote(stage.player, "Dance");
             stage.Step(2);
-            Assert.Equal("Dance", Clip(drone));
+            Assert.StartsWith("Dance", Clip(drone));
             ModSettingsManager.options.Single(o => o.entry == AllAlliesEmotePlugin.alliesEmote).Checked = false;
             Assert.False(AllAlliesEmotePlugin.alliesEmote.Value);
             stage.Step(2);

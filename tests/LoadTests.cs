@@ -6,6 +6,7 @@ using Example;
 using HarmonyLib;
 using RiskOfOptions;
 using Xunit;
+using static Tests.Run;
 
 namespace Tests {
     public class LoadTests {
@@ -14,19 +15,15 @@ namespace Tests {
         [Fact]
         public void PluginLoadsWithItsSettingsAndAudioPatch() {
             Run.New();
-            var console = new StringWriter();
-            var stdout = Console.Out;
-            Console.SetOut(console);
-            try {
+            string log = Log(() => {
                 File.Delete(config);
                 ModSettingsManager.options.Clear();
                 Host.LoadPlugin();
                 var stage = Run.New();
                 stage.Spawn("Turret1Body", stage.player);
                 stage.Step(2);
-            } finally { Console.SetOut(stdout); }
-
-            Assert.Contains("[Info   :All Allies Emote] Turret1Body: emotes added", console.ToString());
+            });
+            Assert.Contains("[Info   :All Allies Emote] Turret1Body: emotes added", log);
             string file = File.ReadAllText(config);
             Assert.Contains("[General]", file);
             Assert.Contains("## When you emote, all of your allies", file);

@@ -4,18 +4,11 @@ using BepInEx.Bootstrap;
 using EmotesAPI;
 using Example;
 using RoR2;
-using UnityEngine;
 using Xunit;
 using static Tests.Run;
 
 namespace Tests {
     public class MirrorTests {
-        private static string Variant(CharacterBody body) {
-            var overrides = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<AnimationClip, AnimationClip>>();
-            ((AnimatorOverrideController)Mapper(body).a2.runtimeAnimatorController).GetOverrides(overrides);
-            return overrides[0].Value.name;
-        }
-
         [Fact]
         public void AlliesOfThePlayerPlayItsEmoteAndVariant() {
             var stage = New(secondPlayer: true);
@@ -26,10 +19,8 @@ namespace Tests {
             stage.Step(15);
             stage.Emote(stage.player, "Dance", 1);
             stage.Step(3);
-            foreach (var ally in new[] { drone, dronesDrone }) {
-                Assert.Equal("Dance", Clip(ally));
-                Assert.Equal("Dance_B", Variant(ally));
-            }
+            Assert.Equal("Dance (Dance_B)", Clip(drone));
+            Assert.Equal("Dance (Dance_B)", Clip(dronesDrone));
             Assert.Equal("none", Clip(enemy));
             Assert.Equal("none", Clip(teammates));
         }
@@ -73,7 +64,7 @@ namespace Tests {
             stage.Emote(stage.otherPlayer, "Wave");
             stage.Step(15);
             Assert.Equal(stage.player, Allies.OwnerOf(titan));
-            Assert.Equal("Dance", Clip(titan));
+            Assert.StartsWith("Dance", Clip(titan));
             stage.Emote(stage.player, "none");
             stage.Step(15);
             Assert.Equal(stage.player, Allies.OwnerOf(titan));
@@ -87,7 +78,7 @@ namespace Tests {
             stage.Step(15);
             stage.Emote(ally.master, "Wave");
             stage.Step(10);
-            Assert.Equal("Wave", Clip(ally));
+            Assert.StartsWith("Wave", Clip(ally));
             int starts = 0;
             CustomEmotesAPI.AnimationChanged count = (clip, mapper) => { if (mapper == Mapper(ally)) starts++; };
             CustomEmotesAPI.animChanged += count;
@@ -103,7 +94,7 @@ namespace Tests {
             // an ally that emotes on its own is left alone by a player who isn't emoting
             stage.Emote(ally.master, "Wave");
             stage.Step(15);
-            Assert.Equal("Wave", Clip(ally));
+            Assert.StartsWith("Wave", Clip(ally));
         }
 
         [Fact]
@@ -134,9 +125,8 @@ namespace Tests {
                 stage.Step(9);
                 Assert.Equal("none", Clip(ally));
                 stage.Step(2);
-                Assert.Equal("Dance", Clip(ally));
-                Assert.Equal("Dance_B", Variant(ally));
-                Assert.Equal("Dance_A", Variant(dancer));
+                Assert.Equal("Dance (Dance_B)", Clip(ally));
+                Assert.Equal("Dance (Dance_A)", Clip(dancer));
             } finally { Chainloader.PluginInfos.Remove("com.kanggamming.EngineerTurretTaunt"); }
         }
     }

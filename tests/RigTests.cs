@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using AllAlliesEmote;
 using Example;
@@ -16,16 +15,13 @@ namespace Tests {
         [Fact]
         public void AlliesGetACopiedOrGeneratedSkeletonThatMovesTheirModel() {
             var stage = New();
-            var console = new StringWriter();
-            var stdout = Console.Out;
-            Console.SetOut(console);
-            CharacterBody drone, turret;
-            try {
+            CharacterBody drone = null, turret = null;
+            string log = Log(() => {
                 drone = stage.Spawn("DTGunnerDroneBody", stage.player);
                 turret = stage.Spawn("Turret1Body", stage.player);
                 stage.Step(15);
-            } finally { Console.SetOut(stdout); }
-            Assert.Contains("DTGunnerDroneBody: emotes added (mdlDrone1Body's skeleton, 3 bones)", console.ToString());
+            });
+            Assert.Contains("DTGunnerDroneBody: emotes added (mdlDrone1Body's skeleton, 3 bones)", log);
             var donor = Host.Prefab("Drone1Body").GetComponentInChildren<BoneMapper>(true);
             Assert.Equal("Drone1BodyRig", Mapper(drone).name);
             Assert.Equal(donor.scale, Mapper(drone).scale);

@@ -18,8 +18,16 @@ namespace Tests {
             return new Stage(secondPlayer);
         }
 
-        public static BoneMapper Mapper(CharacterBody body) => body.modelLocator.modelTransform.GetComponentInChildren<BoneMapper>(true);
-        public static string Clip(CharacterBody body) => Mapper(body).currentClipName;
+        public static BoneMapper Mapper(CharacterBody body) => Program.Mapper(body);
+        public static string Clip(CharacterBody body) => Program.Clip(Mapper(body));
+
+        public static string Log(System.Action act) {
+            var console = new System.IO.StringWriter();
+            var stdout = System.Console.Out;
+            System.Console.SetOut(console);
+            try { act(); } finally { System.Console.SetOut(stdout); }
+            return console.ToString();
+        }
         public static float Time(CharacterBody body) => Mapper(body).a2.GetCurrentAnimatorStateInfo(0).normalizedTime;
     }
 }
