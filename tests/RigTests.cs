@@ -27,6 +27,8 @@ namespace Tests {
             Assert.Equal(donor.scale, Mapper(drone).scale);
             Assert.Equal(donor.transform.localPosition, Mapper(drone).transform.localPosition);
             Assert.NotNull(Mapper(turret).GetComponent<RigAnchor>().follow);
+            // 40% of the 1.5 m model over the dancer's height of 1
+            Assert.Equal(0.6f, Mapper(turret).transform.localScale.y, 4);
             var rest = Bones(turret);
 
             stage.Emote(stage.player, "Dance");
