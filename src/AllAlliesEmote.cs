@@ -82,7 +82,7 @@ namespace AllAlliesEmote {
         private static readonly List<Ally> allies = new List<Ally>();
         internal static readonly HashSet<GameObject> silenced = new HashSet<GameObject>();
         private static readonly Dictionary<CharacterBody, BoneMapper> mappers = new Dictionary<CharacterBody, BoneMapper>();
-        private static readonly Dictionary<CharacterBody, (string clip, int variant)> sent = new Dictionary<CharacterBody, (string, int)>();
+        private static readonly Dictionary<CharacterBody, (string clip, int count)> sent = new Dictionary<CharacterBody, (string, int)>();
         private static readonly Dictionary<CharacterMaster, (int count, float time)> ownerStarts = new Dictionary<CharacterMaster, (int, float)>();
         private static readonly Dictionary<BoneMapper, int> justStarted = new Dictionary<BoneMapper, int>();
         private static readonly Dictionary<CharacterMaster, int> seeds = new Dictionary<CharacterMaster, int>();
@@ -288,7 +288,7 @@ namespace AllAlliesEmote {
                 sent.TryGetValue(ally.body, out var prev);
                 // Nothing is sent unless the target clip or the owner's start count changed since
                 // the last send to this ally.
-                if (prev.clip == target && prev.variant == start.count) continue;
+                if (prev.clip == target && prev.count == start.count) continue;
                 string wasPlaying = ClipOf(ally.mapper);
                 if (target == "none") {
                     // A stop is sent only if a clip was sent earlier and the ally is still
