@@ -11,8 +11,8 @@ using UnityEngine;
 using EmotesAPI;
 
 namespace AllAlliesEmote {
-    [BepInDependency("com.weliveinasociety.CustomEmotesAPI", BepInDependency.DependencyFlags.HardDependency)]
-    [BepInDependency("com.rune580.riskofoptions", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(EmotesGUID, BepInDependency.DependencyFlags.HardDependency)]
+    [BepInDependency(ModSettings.RiskOfOptionsGUID, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInPlugin(GUID, Name, Version)]
     public class AllAlliesEmotePlugin : BaseUnityPlugin
     {
@@ -34,7 +34,7 @@ namespace AllAlliesEmote {
             allyAudio = Config.Bind("General", "Ally emote sounds", false,
                 "Let each ally play its own copy of an emote's sound (for emotes whose sound isn't shared). Off, only you are heard.");
 
-            if (Chainloader.PluginInfos.ContainsKey("com.rune580.riskofoptions")) {
+            if (Chainloader.PluginInfos.ContainsKey(ModSettings.RiskOfOptionsGUID)) {
                 ModSettings.Register();
             }
 
