@@ -139,29 +139,29 @@ namespace AllAlliesEmote
             }
 
             // the model's own bone the dance moves; none means nothing is added
-            Transform arm = TopBone(model);
-            if (!arm)
+            Transform topBone = TopBone(model);
+            if (!topBone)
             {
                 return false;
             }
 
-            Transform full = CopyRig(donor);
-            Transform[] all = full.GetComponentsInChildren<Transform>(true);
+            Transform rig = CopyRig(donor);
+            Transform[] all = rig.GetComponentsInChildren<Transform>(true);
             Transform Find(HumanBodyBones b)
             {
                 string name = HumanBone(donor, b);
-                return all.FirstOrDefault(ca => ca.name == name);
+                return all.FirstOrDefault(t => t.name == name);
             }
             Transform hips = Find(HumanBodyBones.Hips);
             Transform foot = Find(HumanBodyBones.LeftFoot);
             if (!hips || !foot)
             {
                 // The holder is still alive here, since only Attach destroys it.
-                Object.Destroy(full.parent.gameObject);
+                Object.Destroy(rig.parent.gameObject);
                 return false;
             }
             // the dance's own meshes are never shown
-            foreach (var old in full.GetComponentsInChildren<SkinnedMeshRenderer>(true))
+            foreach (var old in rig.GetComponentsInChildren<SkinnedMeshRenderer>(true))
             {
                 // Immediate removal so Attach and RelinkToModel never see these renderers as
                 // candidates.
@@ -173,15 +173,15 @@ namespace AllAlliesEmote
             // The proxy lives outside the rig under the model, so it survives the holder being
             // destroyed and is matched to the dancer's animation by bone name only.
             proxyModel.SetParent(model, false);
-            Transform proxyBone = new GameObject(arm.name).transform;
+            Transform proxyBone = new GameObject(topBone.name).transform;
             proxyBone.SetParent(proxyModel, false);
             // This renderer draws nothing; it only lists the proxy bone so the rig has a bone
             // channel for it.
             SkinnedMeshRenderer channels = new GameObject("AllyEmoteBones").AddComponent<SkinnedMeshRenderer>();
-            channels.transform.SetParent(full, false);
+            channels.transform.SetParent(rig, false);
             channels.bones = new[] { proxyBone };
 
-            BoneMapper mapper = Attach(body, model, full.gameObject);
+            BoneMapper mapper = Attach(body, model, rig.gameObject);
             if (!mapper)
             {
                 // Attach has already destroyed the holder and rig, so only the proxy is left to
@@ -205,18 +205,18 @@ namespace AllAlliesEmote
             }
 
             // Start the proxy on the real bone so the first frames don't jump.
-            proxyBone.SetPositionAndRotation(arm.position, arm.rotation);
+            proxyBone.SetPositionAndRotation(topBone.position, topBone.rotation);
             mapper.revertTransform = true;
 
-            RigAnchor anchor = full.gameObject.AddComponent<RigAnchor>();
+            RigAnchor anchor = rig.gameObject.AddComponent<RigAnchor>();
             anchor.mapper = mapper;
             anchor.follow = hips;
             // At least 1.5 m, so small models still get room to move.
             anchor.reach = Mathf.Max(modelHeight, 1.5f);
             anchor.proxy = proxyBone;
-            anchor.bone = arm;
+            anchor.bone = topBone;
 
-            AllAlliesEmotePlugin.Log.LogInfo($"{body.name}: emotes added (its {arm.name} follows the dance, size {modelHeight:0.0} m)");
+            AllAlliesEmotePlugin.Log.LogInfo($"{body.name}: emotes added (its {topBone.name} follows the dance, size {modelHeight:0.0} m)");
             return true;
         }
 
