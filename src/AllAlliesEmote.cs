@@ -74,8 +74,6 @@ namespace AllAlliesEmote {
         }
     }
 
-    // ---- mirroring ----
-
     internal static class Allies {
         private struct Ally { public CharacterBody body; public CharacterMaster owner; public BoneMapper mapper; }
 
@@ -116,8 +114,8 @@ namespace AllAlliesEmote {
             var item = RoR2Content.Items.TitanGoldDuringTP;
             if (!item) return;
             bool anySeed = false;
-            foreach (var titan in CharacterBody.readOnlyInstancesList)
-                if (titan && IsSeedTitan(titan)) { anySeed = true; break; }
+            foreach (var body in CharacterBody.readOnlyInstancesList)
+                if (body && IsSeedTitan(body)) { anySeed = true; break; }
             // Seed counts are cleared only once no seed titan is alive. While titans exist, a
             // holder keeps the entry even after the item count drops to zero, because zero counts
             // are never written.
