@@ -55,8 +55,9 @@ namespace Tests {
             stage.Emote(stage.player, "Dance");
             stage.Step(30);
             stage.Emote(stage.player, "none");
-            stage.Step(3);
-            Assert.False(model.localPosition == position && model.localRotation == rotation);
+            // Over several frames, as on one frame the beat's offset may be zero.
+            stage.Step(1);
+            Assert.False(StaysAt(stage, squid, 3));
             stage.Step(12);
             Assert.True(model.localPosition == position && model.localRotation == rotation);
 
